@@ -1,0 +1,167 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Calculator {
+    public class MainForm : Form {
+        public enum SizePreset { Full, Compact }
+
+        internal static readonly Version Version = typeof(MainForm).Assembly.GetName().Version;
+
+        // Button labels, indexed by Calc.Op.
+        static readonly string[] opLabels = {
+            "π", "e",
+            "Enter", "Undo", "x⇄y", "R↑", "R↓", "Clr", "CA",
+            "±", "1/x", "x²", "√x", "sin", "cos", "tan", "log2", "log", "ln",
+            "2^x", "10^x", "e^x", "x!",
+            "+", "−", "×", "÷", "x^y", "y√x", "and", "or", "xor", "mod", "<<", ">>",
+        };
+
+        internal TextBox   stackTextBox = new TextBox();
+        internal TextBox   inputTextBox = new TextBox();
+        internal StatusBar statusBar    = new StatusBar();
+        internal MenuItem  memRecall1 = new MenuItem(), memRecall2 = new MenuItem(), memRecall3 = new MenuItem(),
+                           memRecall4 = new MenuItem(), memRecall5 = new MenuItem(), memRecall6 = new MenuItem(),
+                           memRecall7 = new MenuItem(), memRecall8 = new MenuItem(), memRecall9 = new MenuItem(),
+                           memRecall10 = new MenuItem();
+
+        internal FlowLayoutPanel panel1          = new FlowLayoutPanel();
+        internal FlowLayoutPanel numBasePanel    = new FlowLayoutPanel();
+        internal FlowLayoutPanel formatPanel     = new FlowLayoutPanel();
+        internal FlowLayoutPanel trigInvHypPanel = new FlowLayoutPanel();
+        internal FlowLayoutPanel trigDegRadPanel = new FlowLayoutPanel();
+        NumericUpDown   decimalsUpDown = new NumericUpDown();
+        // Everything below the input box: the option panels and the buttons.
+        FlowLayoutPanel controlPanel   = new FlowLayoutPanel();
+
+        internal Calc calc;
+
+        internal SizePreset sizePreset = SizePreset.Full;
+        internal Control[]  colorTargets;
+        internal bool[]     targetForeColor = { true, false, true, false, false };
+
+        bool useWinXPStyles = true;
+
+        public MainForm() {
+            Text = "Calculator";
+            Font = new Font(FontFamily.GenericSansSerif, 9);
+
+            stackTextBox.Multiline  = true;
+            stackTextBox.ReadOnly   = true;
+            stackTextBox.ScrollBars = ScrollBars.Vertical;
+            stackTextBox.TextAlign  = HorizontalAlignment.Right;
+            stackTextBox.Dock       = DockStyle.Fill;
+            inputTextBox.TextAlign  = HorizontalAlignment.Right;
+            inputTextBox.Dock       = DockStyle.Bottom;
+            controlPanel.Dock       = DockStyle.Bottom;
+            controlPanel.AutoSize   = true;
+
+            foreach (Calc.Op op in Enum.GetValues(typeof(Calc.Op))) {
+                Button button = new Button();
+                button.Text = opLabels[(int)op];
+                button.Tag  = op;
+                button.Size = new Size(56, 28);
+                button.Click += delegate { calc.ExecuteOp((Calc.Op)button.Tag); };
+                panel1.Controls.Add(button);
+                if (op == Calc.Op.Enter) AcceptButton = button;
+            }
+            panel1.Size = new Size(434, 170);
+            UseWinXPStyles = useWinXPStyles;
+
+            AddRadioButtons(numBasePanel, new object[] { Calc.Base.Hex, Calc.Base.Dec, Calc.Base.Oct, Calc.Base.Bin },
+                            value => calc.CurrentBase = (Calc.Base)value);
+            AddRadioButtons(trigInvHypPanel, Enum.GetValues(typeof(Calc.TrigMode)),
+                            value => calc.currentTrigMode = (Calc.TrigMode)value);
+            AddRadioButtons(trigDegRadPanel, Enum.GetValues(typeof(Calc.TrigAngleUnit)),
+                            value => calc.currentTrigAngleUnit = (Calc.TrigAngleUnit)value);
+            AddRadioButtons(formatPanel, Enum.GetValues(typeof(Calc.NumberStringFormats)),
+                            value => calc.NumberStringFormat = (Calc.NumberStringFormats)value);
+            decimalsUpDown.Maximum = 15;
+            decimalsUpDown.Width   = 40;
+            decimalsUpDown.ValueChanged += delegate { calc.NumberOfDecimals = (int)decimalsUpDown.Value; };
+            formatPanel.Controls.Add(decimalsUpDown);
+
+            controlPanel.Controls.AddRange(new Control[] { numBasePanel, formatPanel, trigInvHypPanel, trigDegRadPanel, panel1 });
+            Controls.AddRange(new Control[] { stackTextBox, inputTextBox, controlPanel, statusBar });
+            colorTargets = new Control[] { stackTextBox, stackTextBox, inputTextBox, inputTextBox, this };
+            SetSizePreset(SizePreset.Full);
+            ActiveControl = inputTextBox;
+
+            calc = new Calc(this);
+            Check(numBasePanel,    calc.CurrentBase);
+            Check(trigInvHypPanel, calc.currentTrigMode);
+            Check(trigDegRadPanel, calc.currentTrigAngleUnit);
+            SetNumberStringFormat(calc.NumberStringFormat);
+            SetNumberOfDecimals(calc.NumberOfDecimals);
+        }
+
+        [STAThread]
+        static void Main() {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+
+        void AddRadioButtons(FlowLayoutPanel panel, Array values, Action<object> select) {
+            panel.AutoSize     = true;
+            panel.WrapContents = false;
+            panel.BorderStyle  = BorderStyle.FixedSingle;
+            foreach (object value in values) {
+                RadioButton button = new RadioButton();
+                button.Text     = value.ToString();
+                button.Tag      = value;
+                button.AutoSize = true;
+                button.CheckedChanged += delegate {
+                    if (button.Checked) {
+                        select(button.Tag);
+                        inputTextBox.Focus();
+                    }
+                };
+                panel.Controls.Add(button);
+            }
+        }
+
+        static void Check(Panel panel, object value) {
+            foreach (Control control in panel.Controls) {
+                RadioButton button = control as RadioButton;
+                if (button != null) button.Checked = button.Tag.Equals(value);
+            }
+        }
+
+        internal void SetNumberStringFormat(Calc.NumberStringFormats format) {
+            calc.NumberStringFormat = format;
+            Check(formatPanel, format);
+        }
+
+        internal void SetNumberOfDecimals(int decimals) {
+            calc.NumberOfDecimals = decimals;
+            decimalsUpDown.Value  = decimals;
+        }
+
+        internal bool UseWinXPStyles {
+            get { return useWinXPStyles; }
+            set {
+                useWinXPStyles = value;
+                foreach (Button button in panel1.Controls)
+                    button.FlatStyle = value ? FlatStyle.System : FlatStyle.Standard;
+            }
+        }
+
+        internal bool AlwaysOnTop {
+            get { return TopMost; }
+            set { TopMost = value; }
+        }
+
+        internal bool ShowOnTaskbar {
+            get { return ShowInTaskbar; }
+            set { ShowInTaskbar = value; }
+        }
+
+        internal void SetSizePreset(SizePreset preset) {
+            sizePreset = preset;
+            controlPanel.Visible = preset == SizePreset.Full;
+            // The stack gets 150 pixels; the full preset adds the panels below the input.
+            ClientSize = new Size(440, 150 + inputTextBox.Height + statusBar.Height +
+                                       (preset == SizePreset.Full ? controlPanel.Height : 0));
+        }
+    }
+}
