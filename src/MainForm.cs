@@ -84,6 +84,24 @@ namespace Calculator {
             controlPanel.Controls.AddRange(new Control[] { numBasePanel, formatPanel, trigInvHypPanel, trigDegRadPanel, panel1 });
             Controls.AddRange(new Control[] { stackTextBox, inputTextBox, controlPanel, statusBar });
             colorTargets = new Control[] { stackTextBox, stackTextBox, inputTextBox, inputTextBox, this };
+
+            MenuItem[] recallItems = { memRecall1, memRecall2, memRecall3, memRecall4, memRecall5,
+                                       memRecall6, memRecall7, memRecall8, memRecall9, memRecall10 };
+            MenuItem storeMenu  = new MenuItem("&Store");
+            MenuItem recallMenu = new MenuItem("&Recall");
+            for (int i = 0; i < recallItems.Length; i++) {
+                int position = i + 1;
+                storeMenu.MenuItems.Add(position.ToString(), delegate { calc.MemoryStore(position); });
+                recallItems[i].Click += delegate { calc.MemoryRecall(position); };
+                recallMenu.MenuItems.Add(recallItems[i]);
+            }
+            Menu = new MainMenu(new MenuItem[] {
+                new MenuItem("&Memory", new MenuItem[] {
+                    storeMenu, recallMenu,
+                    new MenuItem("Save s&tack", delegate { calc.MemorySaveStack(); }),
+                    new MenuItem("&Clear", delegate { calc.MemoryClear(); }),
+                }),
+            });
             SetSizePreset(SizePreset.Full);
             ActiveControl = inputTextBox;
 

@@ -160,6 +160,42 @@ namespace Calculator {
             Assert.Equal("1234.5678", Stack);
         }
 
+        MenuItem MemoryMenu(int index) { return form.Menu.MenuItems[0].MenuItems[index]; }
+
+        [Fact]
+        public void MemoryStoresInputOrTopOfStackAndRecallsInCurrentBase() {
+            Enter("255");
+            form.inputTextBox.Text = "7";
+            MemoryMenu(0).MenuItems[0].PerformClick();
+            Press(Calc.Op.Clr);
+            MemoryMenu(0).MenuItems[9].PerformClick();
+            Assert.Equal("7", form.memRecall1.Text);
+            Select(form.numBasePanel, Calc.Base.Hex);
+            Assert.Equal("ff", form.memRecall10.Text);
+            form.memRecall10.PerformClick();
+            Assert.Equal("ff", form.inputTextBox.Text);
+        }
+
+        [Fact]
+        public void MemorySaveStackKeepsTheTopTenAndClearZeroes() {
+            Enter("1", "2", "3", "4", "5", "6", "7", "8", "9", "10", "11", "12");
+            MemoryMenu(2).PerformClick();
+            Assert.Equal("3", form.memRecall1.Text);
+            Assert.Equal("12", form.memRecall10.Text);
+            Press(Calc.Op.ClrAll);
+            Enter("1");
+            MemoryMenu(2).PerformClick();
+            Assert.Equal("1 0", form.memRecall1.Text + " " + form.memRecall2.Text);
+            MemoryMenu(3).PerformClick();
+            Assert.Equal("0", form.memRecall1.Text);
+        }
+
+        [Fact]
+        public void MemoryStoreWithNothingToStoreSaysSo() {
+            MemoryMenu(0).MenuItems[0].PerformClick();
+            Assert.Equal("No data to store", form.statusBar.Text);
+        }
+
         [Fact]
         public void TooFewOperandsLeaveTheStackAndSayInvalidOperation() {
             Enter("5");
