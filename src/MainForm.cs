@@ -40,7 +40,12 @@ namespace Calculator {
         internal Control[]  colorTargets;
         internal bool[]     targetForeColor = { true, false, true, false, false };
 
-        bool useWinXPStyles = true;
+        // The toggles of the Options menu; their check marks hold the options.
+        MenuItem alwaysOnTopItem   = new MenuItem("Always on &top");
+        MenuItem showOnTaskbarItem = new MenuItem("Show on task&bar");
+        MenuItem winXPStylesItem   = new MenuItem("Windows &XP styles");
+        MenuItem saveSettingsItem  = new MenuItem("&Save settings on exit");
+        static readonly string[] colorTargetNames = { "Stack text", "Stack background", "Input text", "Input background", "Window background" };
 
         public MainForm() {
             Text = "Calculator";
@@ -66,7 +71,7 @@ namespace Calculator {
                 if (op == Calc.Op.Enter) AcceptButton = button;
             }
             panel1.Size = new Size(434, 170);
-            UseWinXPStyles = useWinXPStyles;
+            UseWinXPStyles = true;
 
             AddRadioButtons(numBasePanel, new object[] { Calc.Base.Hex, Calc.Base.Dec, Calc.Base.Oct, Calc.Base.Bin },
                             value => calc.CurrentBase = (Calc.Base)value);
@@ -95,11 +100,33 @@ namespace Calculator {
                 recallItems[i].Click += delegate { calc.MemoryRecall(position); };
                 recallMenu.MenuItems.Add(recallItems[i]);
             }
+
+            alwaysOnTopItem.Click   += delegate { AlwaysOnTop    = !AlwaysOnTop; };
+            showOnTaskbarItem.Click += delegate { ShowOnTaskbar  = !ShowOnTaskbar; };
+            winXPStylesItem.Click   += delegate { UseWinXPStyles = !UseWinXPStyles; };
+            saveSettingsItem.Click  += delegate { saveSettingsItem.Checked = !saveSettingsItem.Checked; };
+            saveSettingsItem.Checked = showOnTaskbarItem.Checked = true;
+            MenuItem opacityMenu = new MenuItem("O&pacity");
+            foreach (int percent in new int[] { 100, 90, 75, 50 })
+                opacityMenu.MenuItems.Add(percent + " %", delegate { Opacity = percent / 100.0; });
+            MenuItem sizeMenu = new MenuItem("Si&ze");
+            foreach (SizePreset preset in Enum.GetValues(typeof(SizePreset)))
+                sizeMenu.MenuItems.Add(preset.ToString(), delegate { SetSizePreset(preset); });
+            MenuItem colorMenu = new MenuItem("&Colours");
+            for (int i = 0; i < colorTargets.Length; i++) {
+                int target = i;
+                colorMenu.MenuItems.Add(colorTargetNames[i], delegate { ChooseColor(target); });
+            }
+
             Menu = new MainMenu(new MenuItem[] {
                 new MenuItem("&Memory", new MenuItem[] {
                     storeMenu, recallMenu,
                     new MenuItem("Save s&tack", delegate { calc.MemorySaveStack(); }),
                     new MenuItem("&Clear", delegate { calc.MemoryClear(); }),
+                }),
+                new MenuItem("&Options", new MenuItem[] {
+                    alwaysOnTopItem, showOnTaskbarItem, winXPStylesItem, new MenuItem("-"),
+                    opacityMenu, sizeMenu, colorMenu, new MenuItem("-"), saveSettingsItem,
                 }),
             });
             SetSizePreset(SizePreset.Full);
@@ -111,6 +138,36 @@ namespace Calculator {
             Check(trigDegRadPanel, calc.currentTrigAngleUnit);
             SetNumberStringFormat(calc.NumberStringFormat);
             SetNumberOfDecimals(calc.NumberOfDecimals);
+            Settings.LoadSettings(this);
+        }
+
+        protected override void OnClosed(EventArgs e) {
+            if (saveSettingsItem.Checked)
+                Settings.SaveSettings(this);
+            else
+                Settings.DeleteSettings();
+            base.OnClosed(e);
+        }
+
+        // The compact preset hides the buttons, and a hidden AcceptButton can't be clicked, so
+        // there the Enter key runs Enter itself.
+        protected override bool ProcessDialogKey(Keys keyData) {
+            if (keyData == Keys.Enter && sizePreset != SizePreset.Full) {
+                calc.ExecuteOp(Calc.Op.Enter);
+                return true;
+            }
+            return base.ProcessDialogKey(keyData);
+        }
+
+        void ChooseColor(int target) {
+            using (ColorDialog dialog = new ColorDialog()) {
+                dialog.Color = targetForeColor[target] ? colorTargets[target].ForeColor : colorTargets[target].BackColor;
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                if (targetForeColor[target])
+                    colorTargets[target].ForeColor = dialog.Color;
+                else
+                    colorTargets[target].BackColor = dialog.Color;
+            }
         }
 
         [STAThread]
@@ -156,9 +213,9 @@ namespace Calculator {
         }
 
         internal bool UseWinXPStyles {
-            get { return useWinXPStyles; }
+            get { return winXPStylesItem.Checked; }
             set {
-                useWinXPStyles = value;
+                winXPStylesItem.Checked = value;
                 foreach (Button button in panel1.Controls)
                     button.FlatStyle = value ? FlatStyle.System : FlatStyle.Standard;
             }
@@ -166,12 +223,12 @@ namespace Calculator {
 
         internal bool AlwaysOnTop {
             get { return TopMost; }
-            set { TopMost = value; }
+            set { TopMost = alwaysOnTopItem.Checked = value; }
         }
 
         internal bool ShowOnTaskbar {
             get { return ShowInTaskbar; }
-            set { ShowInTaskbar = value; }
+            set { ShowInTaskbar = showOnTaskbarItem.Checked = value; }
         }
 
         internal void SetSizePreset(SizePreset preset) {
