@@ -168,6 +168,10 @@ namespace Calculator {
                     return double.Parse(numString, numberFormatInfo);
                 }
                 
+                // Convert.ToInt64 takes no minus sign outside base 10, so the sign that ConvToString
+                // writes for a negative value is taken off here and the value negated.
+                if (numString.StartsWith("-")) return -ConvToNumber(numString.Substring(1), fromBase);
+
                 int dotIndex = numString.IndexOf('.');
 
                 if (dotIndex < 0) {
@@ -195,6 +199,7 @@ namespace Calculator {
             }
             catch (OverflowException) { return double.PositiveInfinity; }
             catch (FormatException  ) { return double.NaN; }
+            catch (ArgumentException) { return double.NaN; }
         }
 
         private string ConvToString(double d, Base toBase) {
@@ -633,11 +638,12 @@ namespace Calculator {
             case Op.Pow  : result = Math.Pow (op1, op2); break;
             case Op.XRoot: result = Math.Pow (op1, 1/op2); break;
             // The bitwise operations, Mod and the shifts truncate to long, so fractions are
-            // dropped.
+            // dropped. Mod takes the remainder as a double, so a divisor that truncates to zero
+            // gives NaN, as 0/0 does, and no exception.
             case Op.And  : result = (long)op1 & (long)op2; break;
             case Op.Or   : result = (long)op1 | (long)op2; break;
             case Op.Xor  : result = (long)op1 ^ (long)op2; break;
-            case Op.Mod  : result = (long)op1 % (long)op2; break;
+            case Op.Mod  : result = (double)(long)op1 % (long)op2; break;
             case Op.ShiftL: result = (long)op1 << (int)op2; break;
             case Op.ShiftR: result = (long)op1 >> (int)op2; break;
             default : throw new Exception("Unexpected operation");

@@ -66,53 +66,58 @@ namespace Calculator {
             mainForm.trigDegRadPanel.SuspendLayout();
             mainForm.SuspendLayout();
 
-            using (System.IO.BinaryReader loadFile = new System.IO.BinaryReader( System.IO.File.OpenRead("calc.dat") )) {
+            // A truncated file ends the load early: what was read stays, the rest keeps its
+            // defaults, and the layout below is still resumed.
+            try {
+                using (System.IO.BinaryReader loadFile = new System.IO.BinaryReader( System.IO.File.OpenRead("calc.dat") )) {
 
-                // read version information
-                Version loadedVersion = new Version(
-                    loadFile.ReadInt32(), // Major
-                    loadFile.ReadInt32(), // Minor
-                    loadFile.ReadInt32(), // Build
-                    loadFile.ReadInt32()  // Revision
-                );
+                    // read version information
+                    Version loadedVersion = new Version(
+                        loadFile.ReadInt32(), // Major
+                        loadFile.ReadInt32(), // Minor
+                        loadFile.ReadInt32(), // Build
+                        loadFile.ReadInt32()  // Revision
+                    );
 
-                // Settings are loaded only when the saved version matches exactly. Otherwise
-                // everything after the version is skipped and the default preset is used.
-                if (loadedVersion == MainForm.Version)
-                {// if version matches, load settings
-                    mainForm.UseWinXPStyles = loadFile.ReadBoolean();
-                    mainForm.AlwaysOnTop    = loadFile.ReadBoolean();
-                    mainForm.ShowOnTaskbar  = loadFile.ReadBoolean();
+                    // Settings are loaded only when the saved version matches exactly. Otherwise
+                    // everything after the version is skipped and the default preset is used.
+                    if (loadedVersion == MainForm.Version)
+                    {// if version matches, load settings
+                        mainForm.UseWinXPStyles = loadFile.ReadBoolean();
+                        mainForm.AlwaysOnTop    = loadFile.ReadBoolean();
+                        mainForm.ShowOnTaskbar  = loadFile.ReadBoolean();
 
-                    int w = loadFile.ReadInt32();
-                    int h = loadFile.ReadInt32();
+                        int w = loadFile.ReadInt32();
+                        int h = loadFile.ReadInt32();
 
-                    mainForm.SetSizePreset((MainForm.SizePreset) loadFile.ReadInt32());
-                    mainForm.ClientSize = new System.Drawing.Size(w, h);
+                        mainForm.SetSizePreset((MainForm.SizePreset) loadFile.ReadInt32());
+                        mainForm.ClientSize = new System.Drawing.Size(w, h);
 
-                    for(int i = 0; i < mainForm.colorTargets.Length; i++) {
-                        Color col = Color.FromArgb(loadFile.ReadInt32());
-                        if (mainForm.targetForeColor[i])
-                            mainForm.colorTargets[i].ForeColor = col;
-                        else
-                            mainForm.colorTargets[i].BackColor = col;
+                        for(int i = 0; i < mainForm.colorTargets.Length; i++) {
+                            Color col = Color.FromArgb(loadFile.ReadInt32());
+                            if (mainForm.targetForeColor[i])
+                                mainForm.colorTargets[i].ForeColor = col;
+                            else
+                                mainForm.colorTargets[i].BackColor = col;
+                        }
+
+                        mainForm.Opacity = loadFile.ReadDouble();
+
+                        mainForm.SetNumberStringFormat((Calc.NumberStringFormats) loadFile.ReadInt32());
+                        mainForm.SetNumberOfDecimals(loadFile.ReadInt32());
+
+                        for (int i = 0; i < mainForm.calc.memory.Length; i++)
+                            mainForm.calc.memory[i] = (double)loadFile.ReadDouble();
+
+                        mainForm.calc.UpdateMemoryMenu();
                     }
-
-                    mainForm.Opacity = loadFile.ReadDouble();
-
-                    mainForm.SetNumberStringFormat((Calc.NumberStringFormats) loadFile.ReadInt32());
-                    mainForm.SetNumberOfDecimals(loadFile.ReadInt32());
-
-                    for (int i = 0; i < mainForm.calc.memory.Length; i++)
-                        mainForm.calc.memory[i] = (double)loadFile.ReadDouble();
-
-                    mainForm.calc.UpdateMemoryMenu();
-                }
-                else
-                {// if settings file isn't compatible, use default settings
-                    mainForm.SetSizePreset(MainForm.SizePreset.Full);
+                    else
+                    {// if settings file isn't compatible, use default settings
+                        mainForm.SetSizePreset(MainForm.SizePreset.Full);
+                    }
                 }
             }
+            catch (System.IO.EndOfStreamException) {}
             
             mainForm.panel1       .ResumeLayout(true);
             mainForm.formatPanel  .ResumeLayout(true);

@@ -57,6 +57,7 @@ namespace Calculator {
         [InlineData(Calc.Op.Or, "12", "3", "15")]
         [InlineData(Calc.Op.Xor, "12", "10", "6")]
         [InlineData(Calc.Op.Mod, "7", "3", "1")]
+        [InlineData(Calc.Op.Mod, "7", "0.5", "NaN")]
         [InlineData(Calc.Op.ShiftL, "1", "4", "16")]
         [InlineData(Calc.Op.ShiftR, "16", "2", "4")]
         public void BinaryOperationsTakeTheInputOrTheStackAsSecondOperand(Calc.Op op, string x, string y, string result) {
@@ -144,6 +145,17 @@ namespace Calculator {
             Assert.Equal("11111111 10.11 1.1", Stack);
             Select(form.numBasePanel, Calc.Base.Dec);
             Assert.Equal("255 2.75 1.5", Stack);
+        }
+
+        [Fact]
+        public void NegativeNumbersShownInHexAreReadBack() {
+            Enter("-255", "-2.75");
+            Select(form.numBasePanel, Calc.Base.Hex);
+            Press(Calc.Op.RotateStackDown);
+            Assert.Equal("-2.c", form.inputTextBox.Text);
+            Press(Calc.Op.Enter);
+            Select(form.numBasePanel, Calc.Base.Dec);
+            Assert.Equal("-255 -2.75", Stack);
         }
 
         [Fact]
