@@ -203,13 +203,13 @@ namespace Calculator {
         }
 
         internal void SetNumberStringFormat(Calc.NumberStringFormats format) {
-            calc.NumberStringFormat = format;
+            // The radio button's handler sets calc.NumberStringFormat.
             Check(formatPanel, format);
         }
 
         internal void SetNumberOfDecimals(int decimals) {
-            calc.NumberOfDecimals = decimals;
-            decimalsUpDown.Value  = decimals;
+            // The up-down's ValueChanged handler sets calc.NumberOfDecimals.
+            decimalsUpDown.Value = decimals;
         }
 
         internal bool UseWinXPStyles {
