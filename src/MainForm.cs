@@ -25,7 +25,7 @@ namespace Calculator {
                            memRecall7 = new MenuItem(), memRecall8 = new MenuItem(), memRecall9 = new MenuItem(),
                            memRecall10 = new MenuItem();
 
-        internal FlowLayoutPanel panel1          = new FlowLayoutPanel();
+        internal FlowLayoutPanel buttonPanel     = new FlowLayoutPanel();
         internal FlowLayoutPanel numBasePanel    = new FlowLayoutPanel();
         internal FlowLayoutPanel formatPanel     = new FlowLayoutPanel();
         internal FlowLayoutPanel trigInvHypPanel = new FlowLayoutPanel();
@@ -67,10 +67,10 @@ namespace Calculator {
                 button.Tag  = op;
                 button.Size = new Size(56, 28);
                 button.Click += delegate { calc.ExecuteOp((Calc.Op)button.Tag); };
-                panel1.Controls.Add(button);
+                buttonPanel.Controls.Add(button);
                 if (op == Calc.Op.Enter) AcceptButton = button;
             }
-            panel1.Size = new Size(434, 170);
+            buttonPanel.Size = new Size(434, 170);
             UseWinXPStyles = true;
 
             AddRadioButtons(numBasePanel, new object[] { Calc.Base.Hex, Calc.Base.Dec, Calc.Base.Oct, Calc.Base.Bin },
@@ -86,7 +86,7 @@ namespace Calculator {
             decimalsUpDown.ValueChanged += delegate { calc.NumberOfDecimals = (int)decimalsUpDown.Value; };
             formatPanel.Controls.Add(decimalsUpDown);
 
-            controlPanel.Controls.AddRange(new Control[] { numBasePanel, formatPanel, trigInvHypPanel, trigDegRadPanel, panel1 });
+            controlPanel.Controls.AddRange(new Control[] { numBasePanel, formatPanel, trigInvHypPanel, trigDegRadPanel, buttonPanel });
             Controls.AddRange(new Control[] { stackTextBox, inputTextBox, controlPanel, statusBar });
             colorTargets = new Control[] { stackTextBox, stackTextBox, inputTextBox, inputTextBox, this };
 
@@ -216,7 +216,7 @@ namespace Calculator {
             get { return winXPStylesItem.Checked; }
             set {
                 winXPStylesItem.Checked = value;
-                foreach (Button button in panel1.Controls)
+                foreach (Button button in buttonPanel.Controls)
                     button.FlatStyle = value ? FlatStyle.System : FlatStyle.Standard;
             }
         }

@@ -59,7 +59,7 @@ namespace Calculator {
 
             // Layout is suspended around loading so the panels do not re-layout after every
             // setting. The Resume calls below must match these.
-            mainForm.panel1       .SuspendLayout();
+            mainForm.buttonPanel  .SuspendLayout();
             mainForm.formatPanel  .SuspendLayout();
             mainForm.numBasePanel .SuspendLayout();
             mainForm.trigInvHypPanel.SuspendLayout();
@@ -119,7 +119,7 @@ namespace Calculator {
             }
             catch (System.IO.EndOfStreamException) {}
             
-            mainForm.panel1       .ResumeLayout(true);
+            mainForm.buttonPanel  .ResumeLayout(true);
             mainForm.formatPanel  .ResumeLayout(true);
             mainForm.numBasePanel .ResumeLayout(true);
             mainForm.trigInvHypPanel.ResumeLayout(true);

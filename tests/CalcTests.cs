@@ -13,7 +13,7 @@ namespace Calculator {
         public void Dispose() { form.Dispose(); }
 
         internal void Press(Calc.Op op) {
-            foreach (Button button in form.panel1.Controls)
+            foreach (Button button in form.buttonPanel.Controls)
                 if (op.Equals(button.Tag)) button.PerformClick();
         }
 
