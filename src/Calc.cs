@@ -84,8 +84,7 @@ namespace Calculator {
         }
 
         /// <summary>
-        /// Index 0 is the bottom of the stack and Count-1 is the top. AddTop and RemoveTop work on
-        /// the bottom end despite their names.
+        /// Index 0 is the bottom of the stack and Count-1 is the top.
         /// </summary>
         public class Stack {
             public double this[int index] { get { return((double)elements[index]); }}
@@ -94,8 +93,8 @@ namespace Calculator {
             public void   Push        (double element) { elements.Add(element); }
             public double Pop         ()               { double x = (double) elements[Count-1]; elements.RemoveAt(Count-1); return x; }
             public double Peek        ()               { return((double)elements[elements.Count-1]); }
-            public void   AddTop      (double element) { elements.Insert(0, element); }
-            public double RemoveTop   ()               { double x = (double) elements[0]; elements.RemoveAt(0); return x; }
+            public void   AddBottom   (double element) { elements.Insert(0, element); }
+            public double RemoveBottom()               { double x = (double) elements[0]; elements.RemoveAt(0); return x; }
             public void   Clear       ()               { elements.Clear(); }
             /// <summary>
             /// Only a shallow copy is needed because the elements are boxed doubles.
@@ -471,7 +470,7 @@ namespace Calculator {
                     stack.Push(x);
                 }
                 inputTextBox.Text = ConvToString(stack[0], currentBase);
-                stack.RemoveTop();
+                stack.RemoveBottom();
                 UpdateStackTextBox();
             }
             Restore();
@@ -482,7 +481,7 @@ namespace Calculator {
             if (stack.Count > 0) {
                 if (inputTextBox.Text.Length > 0) {
                     double x = ConvToNumber(inputTextBox.Text, currentBase);
-                    stack.AddTop(x);
+                    stack.AddBottom(x);
                 }
                 double tos = stack.Pop();
                 inputTextBox.Text = ConvToString(tos, currentBase);
