@@ -299,12 +299,12 @@ namespace Calculator {
 
         internal void MemorySaveStack() {
             // Only the top 10 entries are kept, oldest first. Any registers not filled are zeroed.
-            int countToStore = Math.Min(nStackEntries, 10);
+            int countToStore = Math.Min(nStackEntries, memory.Length);
             int offset = nStackEntries - countToStore;
             for (int i = 0; i < countToStore; i++)
-                memory[i] = (double)stack[offset+i];
+                memory[i] = stack[offset+i];
 
-            for (int i = countToStore; i < 10; i++)
+            for (int i = countToStore; i < memory.Length; i++)
                 memory[i] = 0.0;
             
             UpdateMemoryMenu();
@@ -483,8 +483,7 @@ namespace Calculator {
                     double x = ConvToNumber(inputTextBox.Text, currentBase);
                     stack.AddBottom(x);
                 }
-                double tos = stack.Pop();
-                inputTextBox.Text = ConvToString(tos, currentBase);
+                inputTextBox.Text = ConvToString(stack.Pop(), currentBase);
                 UpdateStackTextBox();
             }
             Restore();

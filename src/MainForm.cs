@@ -66,7 +66,7 @@ namespace Calculator {
                 button.Text = opLabels[(int)op];
                 button.Tag  = op;
                 button.Size = new Size(56, 28);
-                button.Click += delegate { calc.ExecuteOp((Calc.Op)button.Tag); };
+                button.Click += delegate { calc.ExecuteOp(op); };
                 buttonPanel.Controls.Add(button);
                 if (op == Calc.Op.Enter) AcceptButton = button;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Resources;
 
 namespace Calculator {
     public class Settings {
@@ -69,7 +68,7 @@ namespace Calculator {
             // A truncated file ends the load early: what was read stays, the rest keeps its
             // defaults, and the layout below is still resumed.
             try {
-                using (System.IO.BinaryReader loadFile = new System.IO.BinaryReader( System.IO.File.OpenRead("calc.dat") )) {
+                using (System.IO.BinaryReader loadFile = new System.IO.BinaryReader( System.IO.File.OpenRead(file) )) {
 
                     // read version information
                     Version loadedVersion = new Version(
@@ -107,7 +106,7 @@ namespace Calculator {
                         mainForm.SetNumberOfDecimals(loadFile.ReadInt32());
 
                         for (int i = 0; i < mainForm.calc.memory.Length; i++)
-                            mainForm.calc.memory[i] = (double)loadFile.ReadDouble();
+                            mainForm.calc.memory[i] = loadFile.ReadDouble();
 
                         mainForm.calc.UpdateMemoryMenu();
                     }
