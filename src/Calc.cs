@@ -554,18 +554,18 @@ namespace Calculator {
 
         private void ExecuteUnaryOperation(Op unOp) {
             string str = inputTextBox.Text;
-            // i is how many operands come from the stack: 1 when the input is empty, 0 when the
-            // input itself is the operand.
-            int i = str.Length == 0?1:0;
+            // The operand comes from the stack when the input is empty; otherwise the input is the
+            // operand.
+            int nStackOperands = str.Length == 0?1:0;
 
-            if (nStackEntries < i) {
+            if (nStackEntries < nStackOperands) {
                 OperationInvalid();
                 return;
             }
 
             SaveState();
 
-            double op = (i == 1) ? lastEntry : ConvToNumber(str, currentBase);
+            double op = (nStackOperands == 1) ? lastEntry : ConvToNumber(str, currentBase);
             double result;
 
             switch (unOp) {
@@ -592,7 +592,7 @@ namespace Calculator {
             default : throw new Exception("Unexpected operation");
             }
 
-            if (i == 1) ReplaceEntry(result);
+            if (nStackOperands == 1) ReplaceEntry(result);
             else { PushEntry(result); inputTextBox.Clear(); }
 
             Restore();
@@ -611,10 +611,10 @@ namespace Calculator {
 
         private void ExecuteBinaryOperation(Op binOp) {
             string str = inputTextBox.Text;
-            // i is how many stack entries take part. With input present, the input is the second
-            // operand and the top of the stack is the first.
-            int i = str.Length==0?2:1;
-            if (nStackEntries < i) {
+            // With input present, the input is the second operand and the top of the stack is the
+            // first.
+            int nStackOperands = str.Length==0?2:1;
+            if (nStackEntries < nStackOperands) {
                 OperationInvalid();
                 return;
             }
@@ -624,8 +624,8 @@ namespace Calculator {
             double op1;
             double op2;
 
-            op1 = stack[stack.Count-i];
-            op2 = (i == 2) ? lastEntry : ConvToNumber(str, currentBase);
+            op1 = stack[stack.Count-nStackOperands];
+            op2 = (nStackOperands == 2) ? lastEntry : ConvToNumber(str, currentBase);
             double result;
 
             switch (binOp) {
@@ -647,7 +647,7 @@ namespace Calculator {
             default : throw new Exception("Unexpected operation");
             }
 
-            if (i == 2) Replace2Entries(result);
+            if (nStackOperands == 2) Replace2Entries(result);
             else { ReplaceEntry(result); inputTextBox.Clear(); }
 
             Restore();
