@@ -195,7 +195,7 @@ namespace Calculator {
             }
         }
 
-        static void Check(Panel panel, object value) {
+        internal static void Check(Panel panel, object value) {
             foreach (Control control in panel.Controls) {
                 RadioButton button = control as RadioButton;
                 if (button != null) button.Checked = button.Tag.Equals(value);

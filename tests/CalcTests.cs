@@ -24,11 +24,6 @@ namespace Calculator {
             }
         }
 
-        internal static void Select(Panel panel, object value) {
-            foreach (Control control in panel.Controls)
-                if (value.Equals(control.Tag)) ((RadioButton)control).Checked = true;
-        }
-
         internal string Stack { get { return string.Join(" ", form.stackTextBox.Lines); } }
 
         [Fact]
@@ -98,8 +93,8 @@ namespace Calculator {
         [InlineData(Calc.TrigMode.Inv, Calc.TrigAngleUnit.Rad, Calc.Op.Cos, "-1", "3.14159265358979")]
         [InlineData(Calc.TrigMode.Hyp, Calc.TrigAngleUnit.Deg, Calc.Op.Sin, "1", "1.1752011936438")]
         public void TrigonometryFollowsModeAndAngleUnit(Calc.TrigMode mode, Calc.TrigAngleUnit unit, Calc.Op op, string x, string result) {
-            Select(form.trigInvHypPanel, mode);
-            Select(form.trigDegRadPanel, unit);
+            MainForm.Check(form.trigInvHypPanel, mode);
+            MainForm.Check(form.trigDegRadPanel, unit);
             form.inputTextBox.Text = x;
             Press(op);
             Assert.Equal(result, Stack);
@@ -138,23 +133,23 @@ namespace Calculator {
         [Fact]
         public void BaseChangeRedisplaysStackAndReadsPendingInputInOldBase() {
             Enter("255", "2.75");
-            Select(form.numBasePanel, Calc.Base.Hex);
+            MainForm.Check(form.numBasePanel, Calc.Base.Hex);
             Assert.Equal("ff 2.c", Stack);
             form.inputTextBox.Text = "1.8";
-            Select(form.numBasePanel, Calc.Base.Bin);
+            MainForm.Check(form.numBasePanel, Calc.Base.Bin);
             Assert.Equal("11111111 10.11 1.1", Stack);
-            Select(form.numBasePanel, Calc.Base.Dec);
+            MainForm.Check(form.numBasePanel, Calc.Base.Dec);
             Assert.Equal("255 2.75 1.5", Stack);
         }
 
         [Fact]
         public void NegativeNumbersShownInHexAreReadBack() {
             Enter("-255", "-2.75");
-            Select(form.numBasePanel, Calc.Base.Hex);
+            MainForm.Check(form.numBasePanel, Calc.Base.Hex);
             Press(Calc.Op.RotateStackDown);
             Assert.Equal("-2.c", form.inputTextBox.Text);
             Press(Calc.Op.Enter);
-            Select(form.numBasePanel, Calc.Base.Dec);
+            MainForm.Check(form.numBasePanel, Calc.Base.Dec);
             Assert.Equal("-255 -2.75", Stack);
         }
 
@@ -162,13 +157,13 @@ namespace Calculator {
         public void DisplayFormatsUseTheNumberOfDecimals() {
             Enter("1234.5678");
             form.SetNumberOfDecimals(3);
-            Select(form.formatPanel, Calc.NumberStringFormats.Scientific);
+            MainForm.Check(form.formatPanel, Calc.NumberStringFormats.Scientific);
             Assert.Equal("1.235E+003", Stack);
-            Select(form.formatPanel, Calc.NumberStringFormats.GroupedDigits);
+            MainForm.Check(form.formatPanel, Calc.NumberStringFormats.GroupedDigits);
             Assert.Equal("1,234.568", Stack);
-            Select(form.formatPanel, Calc.NumberStringFormats.FixedDecimal);
+            MainForm.Check(form.formatPanel, Calc.NumberStringFormats.FixedDecimal);
             Assert.Equal("1234.568", Stack);
-            Select(form.formatPanel, Calc.NumberStringFormats.Auto);
+            MainForm.Check(form.formatPanel, Calc.NumberStringFormats.Auto);
             Assert.Equal("1234.5678", Stack);
         }
 
@@ -182,7 +177,7 @@ namespace Calculator {
             Press(Calc.Op.Clr);
             MemoryMenu(0).MenuItems[9].PerformClick();
             Assert.Equal("7", form.memRecall1.Text);
-            Select(form.numBasePanel, Calc.Base.Hex);
+            MainForm.Check(form.numBasePanel, Calc.Base.Hex);
             Assert.Equal("ff", form.memRecall10.Text);
             form.memRecall10.PerformClick();
             Assert.Equal("ff", form.inputTextBox.Text);

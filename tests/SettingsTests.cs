@@ -35,7 +35,7 @@ namespace Calculator {
             form.ClientSize = new Size(300, 120);
             form.stackTextBox.BackColor = Color.Yellow;
             form.inputTextBox.ForeColor = Color.Red;
-            CalcTests.Select(form.formatPanel, Calc.NumberStringFormats.FixedDecimal);
+            MainForm.Check(form.formatPanel, Calc.NumberStringFormats.FixedDecimal);
             form.SetNumberOfDecimals(4);
             form.inputTextBox.Text = "7";
             form.Menu.MenuItems[0].MenuItems[0].MenuItems[0].PerformClick();
